@@ -178,7 +178,7 @@ namespace Tianya
                     }
                     else
                     {
-                        page = "1";
+                        page = "0";
                         if (currPage == "1")
                         {
                             DataTable drdFail = d.Query("select num from failure where id='" + this.c_sPostId + "'");
@@ -230,7 +230,7 @@ namespace Tianya
                     this.c_bState = 3;
                     this.c_oDgvr["cState"].Value = this.c_cState[this.c_bState];
                     this.c_oDgvr["cState"].ToolTipText = this.c_bState + "";
-                    String sPicPath = c_sPath + "\\" + this.c_oDgvr["cTitle"].Value.ToString() + "\\image";
+                    String sPicPath = Path.Combine(c_sPath, this.c_oDgvr["cTitle"].Value.ToString(), "image");
                     if (!Directory.Exists(sPicPath))
                     {
                         Directory.CreateDirectory(sPicPath);

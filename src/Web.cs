@@ -139,7 +139,7 @@ namespace Tianya
         {
             bool dr = false;
             string fileName = url.Substring(url.LastIndexOf('/') + 1);
-            string saveFileName = path + "\\" + fileName;
+            string saveFileName = Path.Combine(path, fileName);
 
             if (File.Exists(saveFileName))
             {
