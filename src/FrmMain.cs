@@ -94,7 +94,7 @@ namespace Tianya
                 Thread t;
                 if (c_cThread.TryGetValue(row, out t) && t.IsAlive)
                 { continue; }//正在下载
-                DataRow dr = c_oDao.Query("select state,ifnull(word_num,0),node_id from post where id=?", row.Cells["cId"].Value).Rows[0];
+                DataRow dr = c_oDao.Query("select state,ifnull(word_num,0),node_id,title from post where id=?", row.Cells["cId"].Value).Rows[0];
                 int iState = Convert.ToInt32(dr[0]);
                 Ninmu n = new Ninmu(c_sPath, c_cState, c_oDao);
                 n.c_sPostId = row.Cells["cId"].Value.ToString();
@@ -102,8 +102,8 @@ namespace Tianya
                 n.c_oDgvr = row.Cells;
                 n.c_bOnlyLz = c_cbOnlyLz.Checked;
                 n.c_bPic = c_cbPic.Checked;
-                //未下载过的帖子从头读取信息，收藏的帖子从上次的页数继续
-                n.c_bType = n.c_bState = (iState <= 1 || iState == 6) ? 1 : 2;
+                //未下载过（或停止时尚未读到标题）的帖子从头读取信息，收藏的帖子从上次的页数继续
+                n.c_bType = n.c_bState = (iState <= 1 || iState == 6 || dr[3] is DBNull) ? 1 : 2;
                 if (n.c_bType == 2)
                 { n.c_iWordNum = Convert.ToInt32(dr[1]); }
                 row.Tag = n;

@@ -119,6 +119,8 @@ namespace Tianya
                         {
                             posttitle = Regex.Replace(StrOper.Find(atext, "(?<=class=\"s_title\">).+?(?=</span>)"), "<[^<>]+>", "");
                             this.c_oDgvr["cTitle"].Value = posttitle;
+                            author = StrOper.Find(atext, "(?<=uname=\")[^<>]+(?=\">)");
+                            this.c_oDgvr["cAuthor"].Value = author;
                         }
                         else { author = c_oDgvr["cAuthor"].Value.ToString(); }
 
@@ -140,7 +142,7 @@ namespace Tianya
 
                             page = StrOper.Find(mch[i], "(?<=<span>)\\d{1,7}(?=楼</span>)");
                             unixTime = -1;
-                            if (iFloor > 0 && page == "")
+                            if (iFloor >= 0 && page == "")
                             { continue; }
                             if (page == "" && curr_page == "1" && username == author) { unixTime = 0; }
                             else if (page != "") { unixTime = int.Parse(page); }
@@ -156,16 +158,16 @@ namespace Tianya
                                 {
                                     foreach (String s in StrOper.FindAll(aLiurl, "(?<=<img [^<>]+? original=\")[^\"]+?(?=\")"))
                                     {
-                                        d.Update("insert into pic values ( " + iAppendPost + "+" + (iImgOffset++) + "," + this.c_sPostId + ",'" + s.Substring(s.IndexOf("://") + 3).Replace("'", "''") + "')");
-                                        this.c_oDgvr["cPicNum"].Value = iAppendImg + iImgOffset;
-                                        aLiurl = Regex.Replace(aLiurl, "<img src=\\\"[^<>]+?/>", "<div><img src=\"image\\" + s.Substring(s.LastIndexOf("/") + 1) + "\"/></div>");
+                                        d.Update("insert into pic values ( " + iAppendPost + "+" + iReplyOffset + "," + this.c_sPostId + ",'" + s.Substring(s.IndexOf("://") + 3).Replace("'", "''") + "')");
+                                        this.c_oDgvr["cPicNum"].Value = iAppendImg + ++iImgOffset;
+                                        aLiurl = Regex.Replace(aLiurl, "<img src=\\\"[^<>]+? original=\\\"" + Regex.Escape(s) + "\\\"[^<>]*?/>", "<div><img src=\"image\\" + s.Substring(s.LastIndexOf("/") + 1) + "\"/></div>");
                                     }
                                 }
                                 else
                                 { aLiurl = Regex.Replace(aLiurl, "<[^<>]+>", " "); }
                                 aLiurl = Regex.Replace(aLiurl, "<center>.+?</center>", "");
                                 aLiurl = Regex.Replace(aLiurl, "'", "''");
-                                aLiurl = Regex.Replace(aLiurl, "^[ 　\\n\\t]", "");
+                                aLiurl = Regex.Replace(aLiurl, "^[ 　\\n\\t]+", "");
                                 aLiurl = Regex.Replace(aLiurl, "[ 　\\n\\t]+$", "");
                                 //写入
                                 Console.WriteLine("插入\t" + iAppendPost);
@@ -230,7 +232,7 @@ namespace Tianya
                     this.c_bState = 3;
                     this.c_oDgvr["cState"].Value = this.c_cState[this.c_bState];
                     this.c_oDgvr["cState"].ToolTipText = this.c_bState + "";
-                    String sPicPath = Path.Combine(c_sPath, this.c_oDgvr["cTitle"].Value.ToString(), "image");
+                    String sPicPath = Path.Combine(c_sPath, Regex.Replace(this.c_oDgvr["cTitle"].Value.ToString(), "[\\\\/:*?\"<>|]", m => ((char)(m.Value[0] + 0xFEE0)).ToString()), "image");
                     if (!Directory.Exists(sPicPath))
                     {
                         Directory.CreateDirectory(sPicPath);

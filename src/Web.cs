@@ -19,7 +19,7 @@ namespace Tianya
             string sCode = getCode("http://updates.example/", " class=\"nick fc03\"", "</div></div>");
             if (sCode != null) {
                 string sVer = StrOper.Find(sCode, @"(?<=>)[^<>]+(?=</)");
-                if (sVer.CompareTo(p_sCurr)>0)
+                if (Version.TryParse(sVer, out Version oVer) && oVer.CompareTo(new Version(p_sCurr)) > 0)
                 {
                     retStrings = new string[2];
                     string sUrl = StrOper.Find(sCode, @"(?<=p>)[^<>]+(?=</)");
@@ -122,8 +122,8 @@ namespace Tianya
             if (content != null)
             {
                 content = Regex.Replace(content, @"[\n\t\r\t　]", "");
-                content = Regex.Replace(content, @"\\s{2,}", "");
-                content = Regex.Replace(content, @"(?<=>)\\s+(?=<)", "");
+                content = Regex.Replace(content, @"\s{2,}", "");
+                content = Regex.Replace(content, @"(?<=>)\s+(?=<)", "");
                 content = Regex.Replace(content, @"\\/", "/");
                 content = content.Replace("&quot;", "\"");
                 content = content.Replace("&amp;", "&");
@@ -172,7 +172,7 @@ namespace Tianya
                 if (hws.StatusCode == HttpStatusCode.OK)
                 {
                     s = hws.GetResponseStream();
-                    System.Drawing.Image.FromStream(s).Save(saveFileName);
+                    using (Image oImg = Image.FromStream(s)) { oImg.Save(saveFileName); }
                     dr = true;
                 }
             }

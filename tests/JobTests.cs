@@ -101,12 +101,16 @@ namespace Tianya.Tests
             c_oForm.c_cbPic.Checked = true;
             DataGridViewRow row = Add("free-1001");
             Start(row).Join();
-            foreach (String s in new[] { "lane1.png", "lane2.png" })
-            { Assert.True(File.Exists(Path.Combine(c_sDir, "老城旧事：我家那条巷子", "image", s)), s); }
-            Assert.Equal(2L, Scalar("select count(*) from pic"));
-            Assert.Equal("2 | 2", Cell(row, "cPic"));
-            Assert.Equal("2", Cell(row, "cPicNum"));
-            Assert.Equal(2L, Scalar("select curr_pic from post where state=5"));
+            String sContent = Scalar("select group_concat(content) from reply").ToString();
+            foreach (String s in new[] { "lane1.png", "lane2.png", "lane3.png" })//第4楼有两张图片
+            {
+                Assert.True(File.Exists(Path.Combine(c_sDir, "老城旧事：我家那条巷子", "image", s)), s);
+                Assert.Contains("image\\" + s, sContent);
+            }
+            Assert.Equal(3L, Scalar("select count(*) from pic"));
+            Assert.Equal("3 | 3", Cell(row, "cPic"));
+            Assert.Equal("3", Cell(row, "cPicNum"));
+            Assert.Equal(3L, Scalar("select curr_pic from post where state=5"));
         }
 
         [Fact]
@@ -123,6 +127,14 @@ namespace Tianya.Tests
             Start(row).Join();
             Assert.Equal("0,1,2,3,4,5,6", Floors());
             Assert.Equal("已完成", Cell(row, "cState"));
+            //第1页读到之前停止：再开始时仍读取标题和作者
+            row = Add("free-1002");
+            t = Start(row);
+            Thread.Sleep(200);
+            c_oForm.c_btnStop.PerformClick();
+            t.Join();
+            Start(row).Join();
+            Assert.Equal("徒步日记 7", Cell(row, "cTitle") + " " + Scalar("select count(*) from reply where post_id=2"));
         }
 
         [Fact]
@@ -138,6 +150,11 @@ namespace Tianya.Tests
             Start(row).Join();
             Assert.Equal("0,2,4,6,7", Floors());
             Assert.Equal(Scalar("select sum(length(content)) from reply"), Scalar("select word_num from post"));
+            //只有首楼的帖子，更新时首楼不再写入
+            row = Add("free-1003");
+            Start(row).Join();
+            Start(row).Join();
+            Assert.Equal(1L, Scalar("select count(*) from reply where post_id=2"));
         }
 
         [Fact]
