@@ -46,7 +46,6 @@ namespace Tianya
             { btn.AutoSize = true; }//按钮高度随字体，否则中文显示不出
             FlowLayoutPanel pnlTool = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 32 };
             pnlTool.Controls.AddRange(new Control[] { c_tbPost, c_btnAdd, c_cbOnlyLz, c_cbPic, c_btnStart, c_btnStop, c_btnVersion });
-            //第4列（下标3）是帖子编号，Ninmu按下标读取
             foreach (String s in "cId|序号,cTitle|标题,cAuthor|作者,cCode|编号,cBoard|版块,cPage|页数,cCurrPage|当前页,cWordNum|千字,cPic|图片,cPicNum|图片数,cState|状态,cLastTime|更新".Split(','))
             { c_dgv.Columns.Add(s.Split('|')[0], s.Split('|')[1]); }
             c_dgv.Dock = DockStyle.Fill;

@@ -36,12 +36,11 @@ namespace Tianya
         {
             Boolean bAuthor;
             String sPicNum = this.c_oDgvr["cPic"].Value.ToString();
-            int imgDlR, iReplyOffset = 0, iImgOffset = 0, iFloor = -1, iAppendPost = 1, iImgDl = (this.c_bType == 2 && sPicNum != "-") ? int.Parse(sPicNum.Substring(0, sPicNum.IndexOf('|'))) : 0, iAppendImg = 0;
-            this.c_oDgvr["cPicNum"].Value.ToString();
-            Int64 unixTime;
+            int iKiloWord, iReplyOffset = 0, iImgOffset = 0, iFloor = -1, iAppendPost = 1, iImgDl = (this.c_bType == 2 && sPicNum != "-") ? int.Parse(sPicNum.Substring(0, sPicNum.IndexOf('|'))) : 0, iAppendImg = 0;
+            Int64 iReplyFloor;
             String currPage = null;
             String board;
-            String page;
+            String sNum;
             String curr_page = null;
             String posttitle;
             String aLiurl;
@@ -51,7 +50,7 @@ namespace Tianya
             String author = null;
             String apage = this.c_oDgvr["cPage"].Value.ToString();
             //编号
-            String sId = this.c_oDgvr[3].Value.ToString();
+            String sId = this.c_oDgvr["cCode"].Value.ToString();
             //开始
             currPage = this.c_oDgvr["cCurrPage"].Value.ToString();//取得当前页数
             if (this.c_sPostId != "")
@@ -140,13 +139,13 @@ namespace Tianya
                             else if (c_bOnlyLz && username != author)
                             { continue; }
 
-                            page = StrOper.Find(mch[i], "(?<=<span>)\\d{1,7}(?=楼</span>)");
-                            unixTime = -1;
-                            if (iFloor >= 0 && page == "")
+                            sNum = StrOper.Find(mch[i], "(?<=<span>)\\d{1,7}(?=楼</span>)");
+                            iReplyFloor = -1;
+                            if (iFloor >= 0 && sNum == "")
                             { continue; }
-                            if (page == "" && curr_page == "1" && username == author) { unixTime = 0; }
-                            else if (page != "") { unixTime = int.Parse(page); }
-                            if (unixTime <= 0 || unixTime > iFloor)
+                            if (sNum == "" && curr_page == "1" && username == author) { iReplyFloor = 0; }
+                            else if (sNum != "") { iReplyFloor = int.Parse(sNum); }
+                            if (iReplyFloor <= 0 || iReplyFloor > iFloor)
                            { 
                             aLiurl = StrOper.Find(mch[i], "(?<=<div class=\"bbs-content( clearfix)?\">).+?(?=</div>)");
                             bAuthor = mch[i].Contains("<span>楼主：<") || mch[i].Contains("<strong class=\"host\">楼主</strong>");
@@ -171,7 +170,7 @@ namespace Tianya
                                 aLiurl = Regex.Replace(aLiurl, "[ 　\\n\\t]+$", "");
                                 //写入
                                 Console.WriteLine("插入\t" + iAppendPost);
-                                d.Update("insert into reply values (" + iAppendPost + "+" + (iReplyOffset++) + "," + this.c_sPostId + "," + unixTime + ",'" + curr_page + "','" + StrOper.Find(mch[i], "(?<=>时间：)20\\d{2}\\-[01]\\d\\-[0123]\\d [012]\\d:[0-5]\\d:[0-5]\\d") + "','" + username.Replace("'", "''") + "','" + aLiurl + "'," + (bAuthor ? 1 : 0) + ")");
+                                d.Update("insert into reply values (" + iAppendPost + "+" + (iReplyOffset++) + "," + this.c_sPostId + "," + iReplyFloor + ",'" + curr_page + "','" + StrOper.Find(mch[i], "(?<=>时间：)20\\d{2}\\-[01]\\d\\-[0123]\\d [012]\\d:[0-5]\\d:[0-5]\\d") + "','" + username.Replace("'", "''") + "','" + aLiurl + "'," + (bAuthor ? 1 : 0) + ")");
                                 //更新
                                 c_iWordNum += aLiurl.Length;
                             }
@@ -180,12 +179,12 @@ namespace Tianya
                     }
                     else
                     {
-                        page = "0";
+                        sNum = "0";
                         if (currPage == "1")
                         {
                             DataTable drdFail = d.Query("select num from failure where id='" + this.c_sPostId + "'");
                             if (drdFail.Rows.Count > 0)
-                            { page = drdFail.Rows[0][0].ToString(); }
+                            { sNum = drdFail.Rows[0][0].ToString(); }
                             if (drdFail.Rows.Count == 0)
                             {
                                 d.Update("insert into failure values(" + this.c_sPostId + ",'" + sId + "',datetime('now', 'localtime'),1)");//首次出错
@@ -196,7 +195,7 @@ namespace Tianya
                             }
                         }
                         this.c_bState = 6;
-                        this.c_oDgvr["cTitle"].Value = "第" + (int.Parse(page) + 1) + "次下载帖子失败";
+                        this.c_oDgvr["cTitle"].Value = "第" + (int.Parse(sNum) + 1) + "次下载帖子失败";
                         this.c_oDgvr["cAuthor"].Value = " - ";
                         this.c_oDgvr["cState"].Value = this.c_cState[this.c_bState];
                         this.c_oDgvr["cState"].ToolTipText = this.c_bState + "";
@@ -211,18 +210,18 @@ namespace Tianya
                     this.c_oDgvr["cState"].ToolTipText = this.c_bState + "";
                     d.Update("update post set state=4,page_num=" + apage + ",word_num=" + c_iWordNum + ",curr_page='" + curr_page + "' where id=" + this.c_sPostId);
                     this.c_oDgvr["cLastTime"].Value = "0天前";
-                    imgDlR = c_iWordNum / 1000;
-                    this.c_oDgvr["cWordNum"].Value = imgDlR;
-                    this.c_oDgvr["cWordNum"].ToolTipText = (imgDlR == 0 ? "不足1" : imgDlR + "") + "千字";
+                    iKiloWord = c_iWordNum / 1000;
+                    this.c_oDgvr["cWordNum"].Value = iKiloWord;
+                    this.c_oDgvr["cWordNum"].ToolTipText = (iKiloWord == 0 ? "不足1" : iKiloWord + "") + "千字";
                     return;
                 }
             } while (currPage != "");
             //完成
             d.Update("update post set page_num=" + apage + ",word_num=" + c_iWordNum + ",curr_page=" + curr_page + (this.c_bPic ? ",state=3" : "") + " where id=" + this.c_sPostId);
             this.c_oDgvr["cLastTime"].Value = "0天前";
-            imgDlR = c_iWordNum / 1000;
-            this.c_oDgvr["cWordNum"].Value = imgDlR;
-            this.c_oDgvr["cWordNum"].ToolTipText = (imgDlR == 0 ? "不足1" : imgDlR + "") + "千字";
+            iKiloWord = c_iWordNum / 1000;
+            this.c_oDgvr["cWordNum"].Value = iKiloWord;
+            this.c_oDgvr["cWordNum"].ToolTipText = (iKiloWord == 0 ? "不足1" : iKiloWord + "") + "千字";
             if (this.c_bPic)
             {
                 DataTable drdPic = d.Query("select distinct url from pic where post_id=" + this.c_sPostId + " order by reply_id");
