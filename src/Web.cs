@@ -73,11 +73,8 @@ namespace Tianya
             Console.WriteLine(url);
             string content = "";
             HttpWebRequest request = null;
-            HttpWebRequest reqImg = null;
             HttpWebResponse response = null;
-            HttpWebResponse responseImg = null;
             StreamReader reader = null;
-            Stream stream = null;
 
 
             try
@@ -107,16 +104,10 @@ namespace Tianya
             {
                 if (reader != null)
                     reader.Close();
-                if (stream != null)
-                    stream.Close();
                 if (request != null)
                     request.Abort();
                 if (response != null)
                     response.Close();
-                if (reqImg != null)
-                    reqImg.Abort();
-                if (responseImg != null)
-                    responseImg.Close();
             }
 
             if (content != null)
@@ -185,7 +176,6 @@ namespace Tianya
             {
                 if (hws != null) hws.Close();
                 if (s != null) s.Close();
-                if (hws != null) hws.Close();
             }
             return dr;
         }
